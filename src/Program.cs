@@ -39,11 +39,12 @@ namespace DraveBex.iCloudProcess
 		{
 			try
 			{
-				// Builds the same folder as AppDataFolder but does not create it; if the listener
-				// cannot open the file, logging is silently skipped.
+				// Builds and creates the same folder as AppDataFolder, so the first start logs too; if
+				// the listener cannot open the file, logging is silently skipped.
 				string appDataFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 				appDataFolder = System.IO.Path.Combine(appDataFolder, Application.CompanyName);
 				appDataFolder = System.IO.Path.Combine(appDataFolder, @"dr.fone\log\Recovery");
+				Directory.CreateDirectory(appDataFolder);
 				string logFile = string.Format(@"{0}\iCloudProcess.log", appDataFolder);
 
 				Trace.AutoFlush = true;
