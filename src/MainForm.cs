@@ -65,7 +65,7 @@ namespace DraveBex.iCloudProcess
 			return control;
 		}
 
-		private void Show(string text)
+		private void ShowStatus(string text)
 		{
 			status.Text = text;
 			Trace.WriteLine("MainForm: " + text);
@@ -95,14 +95,14 @@ namespace DraveBex.iCloudProcess
 		private void SignIn(object sender, EventArgs e)
 		{
 			backups.Items.Clear();
-			Show(icloudMgr.SetLoginDelegate(this, appleID.Text, password.Text, verifyCode.Text) ? "Signing in..." : "Sign in could not start");
+			ShowStatus(icloudMgr.SetLoginDelegate(this, appleID.Text, password.Text, verifyCode.Text) ? "Signing in..." : "Sign in could not start");
 		}
 
 		public void LoginFinished(int errorCode)
 		{
 			BeginInvoke(new Action(() =>
 			{
-				Show("Sign in: " + Describe(errorCode));
+				ShowStatus("Sign in: " + Describe(errorCode));
 				if (errorCode == 0 && icloudMgr.SetGetBackupInfoDelegate(this) && icloudMgr.StartGetBackupInfo())
 					task = "list";
 			}));
@@ -113,7 +113,7 @@ namespace DraveBex.iCloudProcess
 			BeginInvoke(new Action(() =>
 			{
 				task = null;
-				Show("Backup list: " + Describe(errorCode));
+				ShowStatus("Backup list: " + Describe(errorCode));
 				if (errorCode == 0 && icloudMgr.GetDeviceAndBackupInfos())
 					ListBackups();
 			}));
@@ -145,7 +145,7 @@ namespace DraveBex.iCloudProcess
 		{
 			int[] chosen = backups.SelectedItems.Count > 0 ? backups.SelectedItems[0].Tag as int[] : null;
 			if (chosen == null)
-				Show("Pick a backup first");
+				ShowStatus("Pick a backup first");
 			return chosen;
 		}
 		#endregion
@@ -199,14 +199,14 @@ namespace DraveBex.iCloudProcess
 		{
 			task = started ? name : null;
 			progress.Value = 0;
-			Show(name + (started ? " started" : " could not start"));
+			ShowStatus(name + (started ? " started" : " could not start"));
 		}
 
 		private void Act(string done, Func<bool> download, Func<bool> classify, Func<bool> decrypt)
 		{
 			Func<bool> action = task == "download" ? download : task == "classify" ? classify : task == "decrypt" ? decrypt : null;
 			if (action != null && action())
-				Show(task + " " + done);
+				ShowStatus(task + " " + done);
 		}
 
 		private void Stop(object sender, EventArgs e)
@@ -223,7 +223,7 @@ namespace DraveBex.iCloudProcess
 			{
 				progress.Maximum = Math.Max(totalCount, 1);
 				progress.Value = Math.Min(finishedCount, progress.Maximum);
-				Show(string.Format("{0}: {1} of {2} files", name, finishedCount, totalCount));
+				ShowStatus(string.Format("{0}: {1} of {2} files", name, finishedCount, totalCount));
 			}));
 		}
 
@@ -233,7 +233,7 @@ namespace DraveBex.iCloudProcess
 			{
 				if (task == name)
 					task = null;
-				Show(name + ": " + Describe(errorCode));
+				ShowStatus(name + ": " + Describe(errorCode));
 			}));
 		}
 
