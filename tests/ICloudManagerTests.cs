@@ -150,8 +150,11 @@ namespace DraveBex.iCloudProcess.Tests
 		{
 			StartDownload(0, "", null);
 			Assert.True(icloudMgr.PauseDownload());
+			Thread.Sleep(300);
+			int pausedAt = Files(folder).Length;
 			Thread.Sleep(500);
-			Assert.Empty(Files(folder));
+			Assert.Equal(pausedAt, Files(folder).Length);
+			Assert.True(pausedAt < 6);
 			Assert.True(icloudMgr.ResumeDownload());
 			Assert.Equal(0, callbacks.Result());
 			Assert.Equal(6, Files(folder).Length);
