@@ -13,7 +13,6 @@
 #include <filesystem>
 #include <fnmatch.h>
 #include <fstream>
-#include <functional>
 #include <locale>
 #include <map>
 #include <mutex>
@@ -337,11 +336,11 @@ struct Engine : Unknown
 int LogInICloud::LoginICloudWithCode(wstr userID, wstr pwd, wstr verifyCode)
 {
 	const char* cloud = getenv("ICLOUD_STUB_DIR");
-	fs::path account = fs::path(cloud ? cloud : ".") / Text(userID);
-	std::string password = Text(pwd), code = Text(verifyCode);
+	std::string id = Text(userID), password = Text(pwd), code = Text(verifyCode);
+	fs::path account = fs::path(cloud ? cloud : ".") / id;
 	std::thread([=]() {
 		int result = USERID_OR_PSW_ERROR;
-		if (!Text(userID).empty() && fs::is_directory(account) && FirstLine(account / "password") == password)
+		if (!id.empty() && fs::is_directory(account) && FirstLine(account / "password") == password)
 		{
 			if (!fs::exists(account / "code") || FirstLine(account / "code") == code)
 				result = 0;
