@@ -36,8 +36,10 @@ namespace DraveBex.iCloudProcess
 		public void Dispose()
 		{
 			// Dispose(true) must run before SuppressFinalize so a throw from a subclass leaves the
-			// finalizer as a fallback.
-			Dispose(true);
+			// finalizer as a fallback; a second call does not run it again.
+			if (!disposed)
+				Dispose(true);
+			this.disposed = true;
 			GC.SuppressFinalize(this);
 		}
 

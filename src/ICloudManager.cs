@@ -55,7 +55,7 @@ namespace DraveBex.iCloudProcess
 		private IDecryptionFils iDecryptionFils;
 		/// <summary>
 		/// The out parameter receives the root COM object; the int result is not checked by the
-		/// constructor, only whether the call throws.
+		/// constructor, only whether the call throws or leaves the object null.
 		/// </summary>
 		[DllImport(DllName, ExactSpelling = true)]
 		public static extern int CreateICloudRoot([MarshalAs(UnmanagedType.Interface)] out ICloudParseAndDownload ppv);
@@ -169,9 +169,9 @@ namespace DraveBex.iCloudProcess
 		private ICloudManager()
 		{
 			Trace.WriteLine("ICloudManager Init");
-			// If the native root cannot be created the constructor returns early, leaving every
-			// interface and both lists null; later calls then fail their null checks and return
-			// false.
+			// If the native root cannot be created, or comes back null, the constructor returns
+			// early, leaving every interface and both lists null; later calls then fail their null
+			// checks and return false.
 			try
 			{
 				CreateICloudRoot(out iCloudParseAndDownload);
@@ -181,6 +181,8 @@ namespace DraveBex.iCloudProcess
 				Trace.WriteLine("ICloudManager ctr:" + ex.Message);
 				return;
 			}
+			if (iCloudParseAndDownload == null)
+				return;
 			deviceInfos = new List<ICloudBackupDeviceInfo>();
 			deviceBackupInfos = new List<List<DeviceBackupInfo>>();
 
@@ -219,8 +221,9 @@ namespace DraveBex.iCloudProcess
 			//获得组合文件类型的设置接口
 			IntPtr pClassifySetting = (IntPtr)0;
 			// This uses iClassifyCompositeFiles, so it must come after that interface is fetched
-			// above; if that fetch returned zero this line throws.
-			iClassifyCompositeFiles.GetIClassifySetting(ref pClassifySetting);
+			// above; if that fetch returned zero it is skipped.
+			if (iClassifyCompositeFiles != null)
+				iClassifyCompositeFiles.GetIClassifySetting(ref pClassifySetting);
 			if (pClassifySetting != (IntPtr)0)
 				this.iClassifySetting = (IClassifySetting)Marshal.GetObjectForIUnknown(pClassifySetting);
 
@@ -352,6 +355,7 @@ namespace DraveBex.iCloudProcess
 			if (ppv == (IntPtr)0)
 				return false;
 			IDeviceBackupInfos iDeviceBackupInfos = (IDeviceBackupInfos)Marshal.GetObjectForIUnknown(ppv);
+			Marshal.Release(ppv);
 			if (iDeviceBackupInfos == null)
 				return false;
 			int count = iDeviceBackupInfos.GetCount();
@@ -365,6 +369,7 @@ namespace DraveBex.iCloudProcess
 				if (iDeviceBackupInfos.GetItem(i, ref ppvCurIcloudDeviceBakInfo) == 0)
 				{
 					IDeviceBackupInfo iDeviceBackupInfo = (IDeviceBackupInfo)Marshal.GetObjectForIUnknown(ppvCurIcloudDeviceBakInfo);
+					Marshal.Release(ppvCurIcloudDeviceBakInfo);
 					if (iDeviceBackupInfo != null)
 					{
 						ICloudBackupDeviceInfo deviceInfo = new ICloudBackupDeviceInfo();
@@ -377,6 +382,7 @@ namespace DraveBex.iCloudProcess
 						if (ppvBackupInfos != (IntPtr)0)
 						{
 							iSnapshotInfos = (ISnapshotInfos)Marshal.GetObjectForIUnknown(ppvBackupInfos);
+							Marshal.Release(ppvBackupInfos);
 							deviceInfo.backupCnt = iSnapshotInfos.GetCount();
 
 						}
@@ -399,6 +405,7 @@ namespace DraveBex.iCloudProcess
 								if (iSnapshotInfos.GetItem(j, ref ppvSnapShotInfos) == 0)
 								{
 									ISnapshotInfo iSnapshotInfo = (ISnapshotInfo)Marshal.GetObjectForIUnknown(ppvSnapShotInfos);
+									Marshal.Release(ppvSnapShotInfos);
 									DeviceBackupInfo item = new DeviceBackupInfo();
 									item.backupComplete = iSnapshotInfo.IsCompleteBackup();
 									item.backupID = iSnapshotInfo.GetSnapshotID();
@@ -512,6 +519,8 @@ namespace DraveBex.iCloudProcess
 		{
 			// The filter interface is fetched again and its settings cleared, so each call
 			// replaces the previous filter rather than adding to it.
+			if (!CheckDownloadBackupFiles())
+				return false;
 			GetIFilterDownloadFiles();
 			if (CheckiFilterDownloadFiles())
 			{
@@ -598,7 +607,8 @@ namespace DraveBex.iCloudProcess
 				}
 			}
 
-			// Always returns true, even when the filter interface is missing and nothing was set.
+			// Returns true once the download interface is there, even when the filter interface is
+			// missing and nothing was set.
 			return true;
 		}
 		/// <summary>

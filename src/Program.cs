@@ -29,8 +29,9 @@ namespace DraveBex.iCloudProcess
 				MainPage = new MainForm();
 				Application.Run(MainPage);
 			}
-			catch
+			catch (Exception ex)
 			{
+				Trace.WriteLine("Main:" + ex.Message);
 				Application.Exit();
 			}
 		}

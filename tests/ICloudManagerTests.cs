@@ -96,6 +96,23 @@ namespace DraveBex.iCloudProcess.Tests
 			Assert.True(File.Exists(Path.Combine(icloudMgr.AppDataFolder, "icloud.log")));
 		}
 
+		private class CountedDispose : DisposableObject
+		{
+			public int Count;
+			public bool IsDisposed { get { return Disposed; } }
+			internal override void Dispose(bool disposing) { Count++; }
+		}
+
+		[Fact]
+		public void DisposeCleansUpOnceAndIsThenDisposed()
+		{
+			CountedDispose counted = new CountedDispose();
+			counted.Dispose();
+			counted.Dispose();
+			Assert.Equal(1, counted.Count);
+			Assert.True(counted.IsDisposed);
+		}
+
 		[Fact]
 		public void SignInChecksPasswordAndTwoStepCode()
 		{
