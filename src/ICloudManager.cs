@@ -192,45 +192,45 @@ namespace DraveBex.iCloudProcess
 			iCloudParseAndDownload.SetLogFilePath(strLogFile);
 
 			//获得登录ICloud的interface
-			IntPtr pUnkLogin = (IntPtr)0;
+			IntPtr pUnkLogin = IntPtr.Zero;
 			// Each Get* call fills a raw IUnknown pointer; a zero pointer leaves the matching
 			// field null instead of throwing.
 			iCloudParseAndDownload.GetILogInICloud(ref pUnkLogin);
-			if (pUnkLogin != (IntPtr)0)
+			if (pUnkLogin != IntPtr.Zero)
 				this.iLogInICloud = (ILogInICloud)Marshal.GetObjectForIUnknown(pUnkLogin);
 
 			//获得得到备份信息的interface
-			IntPtr pGetBackupInfo = (IntPtr)0;
+			IntPtr pGetBackupInfo = IntPtr.Zero;
 			iCloudParseAndDownload.GetIGetBackupInfo(ref pGetBackupInfo);
-			if (pGetBackupInfo != (IntPtr)0)
+			if (pGetBackupInfo != IntPtr.Zero)
 				this.iGetBackupInfo = (IGetBackupInfo)Marshal.GetObjectForIUnknown(pGetBackupInfo);
 
 			//获得下载文件的interface
-			IntPtr pDownloadBackupFiles = (IntPtr)0;
+			IntPtr pDownloadBackupFiles = IntPtr.Zero;
 			iCloudParseAndDownload.GetIDownloadBackupFiles(ref pDownloadBackupFiles);
-			if (pDownloadBackupFiles != (IntPtr)0)
+			if (pDownloadBackupFiles != IntPtr.Zero)
 				this.iDownloadBackupFiles = (IDownloadBackupFiles)Marshal.GetObjectForIUnknown(pDownloadBackupFiles);
 
 			
 			//获得组合文件类型的interface
-			IntPtr pClassifyCompositeFiles = (IntPtr)0;
+			IntPtr pClassifyCompositeFiles = IntPtr.Zero;
 			iCloudParseAndDownload.GetIClassifyCompositeFiles(ref pClassifyCompositeFiles);
-			if (pClassifyCompositeFiles != (IntPtr)0)
+			if (pClassifyCompositeFiles != IntPtr.Zero)
 				this.iClassifyCompositeFiles = (IClassifyCompositeFiles)Marshal.GetObjectForIUnknown(pClassifyCompositeFiles);
 
 			//获得组合文件类型的设置接口
-			IntPtr pClassifySetting = (IntPtr)0;
+			IntPtr pClassifySetting = IntPtr.Zero;
 			// This uses iClassifyCompositeFiles, so it must come after that interface is fetched
 			// above; if that fetch returned zero it is skipped.
 			if (iClassifyCompositeFiles != null)
 				iClassifyCompositeFiles.GetIClassifySetting(ref pClassifySetting);
-			if (pClassifySetting != (IntPtr)0)
+			if (pClassifySetting != IntPtr.Zero)
 				this.iClassifySetting = (IClassifySetting)Marshal.GetObjectForIUnknown(pClassifySetting);
 
 			//获得文件解密的接口
-			IntPtr pDecryptionFils = (IntPtr)0;
+			IntPtr pDecryptionFils = IntPtr.Zero;
 			iCloudParseAndDownload.GetIDecryptionFils(ref pDecryptionFils);
-			if (pDecryptionFils != (IntPtr)0)
+			if (pDecryptionFils != IntPtr.Zero)
 				this.iDecryptionFils = (IDecryptionFils)Marshal.GetObjectForIUnknown(pDecryptionFils);
 		}
 		~ICloudManager()
@@ -262,7 +262,7 @@ namespace DraveBex.iCloudProcess
 			{
 				//转换委托类
 				IntPtr pILoginDelegate = Marshal.GetComInterfaceForObject(iLoginDelegate, typeof(ILoginDelegate));
-				if (pILoginDelegate != (IntPtr)0)
+				if (pILoginDelegate != IntPtr.Zero)
 				{
 					if (iLogInICloud.SetLoginDelegate(pILoginDelegate) == 0)
 					{
@@ -303,7 +303,7 @@ namespace DraveBex.iCloudProcess
 			// it; no try block here, so a null delegate or missing iGetBackupInfo throws to the
 			// caller.
 			IntPtr pIGetBackupInfoDelegate = Marshal.GetComInterfaceForObject(iGetBackupInfoDelegate, typeof(IGetBackupInfoDelegate));
-			if ((pIGetBackupInfoDelegate != (IntPtr)0) && (iGetBackupInfo.SetIGetBackupInfoDelegate(pIGetBackupInfoDelegate) == 0))
+			if ((pIGetBackupInfoDelegate != IntPtr.Zero) && (iGetBackupInfo.SetIGetBackupInfoDelegate(pIGetBackupInfoDelegate) == 0))
 				return true;
 			return false;
 		}
@@ -350,9 +350,9 @@ namespace DraveBex.iCloudProcess
 				deviceBackupInfos[i].Clear();
 			}
 			deviceBackupInfos.Clear();
-			IntPtr ppv = (IntPtr)0;
+			IntPtr ppv = IntPtr.Zero;
 			iGetBackupInfo.GetIDeviceBackupInfo(ref ppv);
-			if (ppv == (IntPtr)0)
+			if (ppv == IntPtr.Zero)
 				return false;
 			IDeviceBackupInfos iDeviceBackupInfos = (IDeviceBackupInfos)Marshal.GetObjectForIUnknown(ppv);
 			Marshal.Release(ppv);
@@ -362,10 +362,10 @@ namespace DraveBex.iCloudProcess
 			// Zero devices is reported as failure, not as an empty success.
 			if (count == 0)
 				return false;
-			IntPtr ppvCurIcloudDeviceBakInfo = (IntPtr)0;
+			IntPtr ppvCurIcloudDeviceBakInfo = IntPtr.Zero;
 			for (int i = 0; i < count; i++)
 			{
-				ppvCurIcloudDeviceBakInfo = (IntPtr)0;
+				ppvCurIcloudDeviceBakInfo = IntPtr.Zero;
 				if (iDeviceBackupInfos.GetItem(i, ref ppvCurIcloudDeviceBakInfo) == 0)
 				{
 					IDeviceBackupInfo iDeviceBackupInfo = (IDeviceBackupInfo)Marshal.GetObjectForIUnknown(ppvCurIcloudDeviceBakInfo);
@@ -374,12 +374,12 @@ namespace DraveBex.iCloudProcess
 					{
 						ICloudBackupDeviceInfo deviceInfo = new ICloudBackupDeviceInfo();
 						ISnapshotInfos iSnapshotInfos = null;
-						IntPtr ppvBackupInfos = (IntPtr)0;
+						IntPtr ppvBackupInfos = IntPtr.Zero;
 						iDeviceBackupInfo.GetISnapshotInfos(ref ppvBackupInfos);
 						// A device with no snapshot interface is still added to deviceInfos but
 						// gets no entry in deviceBackupInfos, so the two lists can differ in
 						// length and their indices need not line up.
-						if (ppvBackupInfos != (IntPtr)0)
+						if (ppvBackupInfos != IntPtr.Zero)
 						{
 							iSnapshotInfos = (ISnapshotInfos)Marshal.GetObjectForIUnknown(ppvBackupInfos);
 							Marshal.Release(ppvBackupInfos);
@@ -399,7 +399,7 @@ namespace DraveBex.iCloudProcess
 							deviceBackupInfos.Add(mytempList);
 							for (int j = 0; j < deviceInfo.backupCnt; j++)
 							{
-								IntPtr ppvSnapShotInfos = (IntPtr)0;
+								IntPtr ppvSnapShotInfos = IntPtr.Zero;
 								// Snapshots whose GetItem fails are skipped, so a device's backup
 								// list can be shorter than its backupCnt.
 								if (iSnapshotInfos.GetItem(j, ref ppvSnapShotInfos) == 0)
@@ -442,7 +442,7 @@ namespace DraveBex.iCloudProcess
 				// iDownloadBackupFiles and is required before any filter or list call.
 				GetIFilterDownloadFiles();
 				IntPtr pIDownloadDelegate = Marshal.GetComInterfaceForObject(iDownloadDelegate, typeof(IDownloadDelegate));
-				if ((pIDownloadDelegate != (IntPtr)0) && (iDownloadBackupFiles.SetIDownloadDelegate(pIDownloadDelegate) == 0))
+				if ((pIDownloadDelegate != IntPtr.Zero) && (iDownloadBackupFiles.SetIDownloadDelegate(pIDownloadDelegate) == 0))
 					return true;
 			}
 			catch (Exception ex)
@@ -459,7 +459,7 @@ namespace DraveBex.iCloudProcess
 			Trace.WriteLine("GetIFilterDownloadFiles inc Start");
 			IntPtr pAPIParamType = IntPtr.Zero;
 			iDownloadBackupFiles.GetIFilterDownloadFiles(ref pAPIParamType);
-			if (pAPIParamType != (IntPtr)0)
+			if (pAPIParamType != IntPtr.Zero)
 			{
 				iFilterDownloadFiles = (IFilterDownloadFiles)Marshal.GetObjectForIUnknown(pAPIParamType);
 				Trace.WriteLine("GetIFilterDownloadFiles inc Success");
@@ -531,7 +531,7 @@ namespace DraveBex.iCloudProcess
 				iCloudBackupContentTypes ctTypes = (iCloudBackupContentTypes)dataType;
 				if ((ctTypes & iCloudBackupContentTypes.SMS) == iCloudBackupContentTypes.SMS)
 				{
-					iFilterDownloadFiles.AddFilterSetting(6); ;
+					iFilterDownloadFiles.AddFilterSetting(6);
 				}
 				if ((ctTypes & iCloudBackupContentTypes.CONTACT) == iCloudBackupContentTypes.CONTACT)
 				{
@@ -708,7 +708,7 @@ namespace DraveBex.iCloudProcess
 			try
 			{
 				IntPtr pICompositeFileDelegate = Marshal.GetComInterfaceForObject(iCompositeFileDelegate, typeof(ICompositeFileDelegate));
-				if ((pICompositeFileDelegate != (IntPtr)0) && (iClassifyCompositeFiles.SetICompositeFileDelegate(pICompositeFileDelegate) == 0))
+				if ((pICompositeFileDelegate != IntPtr.Zero) && (iClassifyCompositeFiles.SetICompositeFileDelegate(pICompositeFileDelegate) == 0))
 					return true;
 			}
 			catch (Exception ex)
@@ -889,7 +889,7 @@ namespace DraveBex.iCloudProcess
 			try
 			{
 				IntPtr pIDecryptionFilsDelegate = Marshal.GetComInterfaceForObject(iDecryptionFilsDelegate, typeof(IDecryptionFilsDelegate));
-				if ((pIDecryptionFilsDelegate != (IntPtr)0) && (iDecryptionFils.SetDecryptionFilsDelegate(pIDecryptionFilsDelegate) == 0))
+				if ((pIDecryptionFilsDelegate != IntPtr.Zero) && (iDecryptionFils.SetDecryptionFilsDelegate(pIDecryptionFilsDelegate) == 0))
 					return true;
 			}
 			catch (Exception ex)
