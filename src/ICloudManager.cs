@@ -395,8 +395,8 @@ namespace DraveBex.iCloudProcess
 						deviceInfos.Add(deviceInfo);
 						if (iSnapshotInfos != null)
 						{
-							List<DeviceBackupInfo> mytempList = new List<DeviceBackupInfo>();
-							deviceBackupInfos.Add(mytempList);
+							List<DeviceBackupInfo> backupInfoList = new List<DeviceBackupInfo>();
+							deviceBackupInfos.Add(backupInfoList);
 							for (int j = 0; j < deviceInfo.backupCnt; j++)
 							{
 								IntPtr ppvSnapShotInfos = IntPtr.Zero;
@@ -413,7 +413,7 @@ namespace DraveBex.iCloudProcess
 									item.backupTime = iSnapshotInfo.GetBackupTime();
 									item.deviceName = iSnapshotInfo.GetDeviceName();
 									item.systemVersion = iSnapshotInfo.GetSystemVersion();
-									mytempList.Add(item);
+									backupInfoList.Add(item);
 								}
 							}
 						}
@@ -457,11 +457,11 @@ namespace DraveBex.iCloudProcess
 		public void GetIFilterDownloadFiles()
 		{
 			Trace.WriteLine("GetIFilterDownloadFiles inc Start");
-			IntPtr pAPIParamType = IntPtr.Zero;
-			iDownloadBackupFiles.GetIFilterDownloadFiles(ref pAPIParamType);
-			if (pAPIParamType != IntPtr.Zero)
+			IntPtr pFilterDownloadFiles = IntPtr.Zero;
+			iDownloadBackupFiles.GetIFilterDownloadFiles(ref pFilterDownloadFiles);
+			if (pFilterDownloadFiles != IntPtr.Zero)
 			{
-				iFilterDownloadFiles = (IFilterDownloadFiles)Marshal.GetObjectForIUnknown(pAPIParamType);
+				iFilterDownloadFiles = (IFilterDownloadFiles)Marshal.GetObjectForIUnknown(pFilterDownloadFiles);
 				Trace.WriteLine("GetIFilterDownloadFiles inc Success");
 			}
 			Trace.WriteLine("GetIFilterDownloadFiles inc End");
@@ -827,7 +827,7 @@ namespace DraveBex.iCloudProcess
 			if (!string.IsNullOrEmpty(selectType))
 			{
 				ClearAllClassifyFiles();
-				string strComPositeListXMLPath = System.IO.Path.Combine(localPath, "FileTypeList");
+				string strFileTypeListFolder = System.IO.Path.Combine(localPath, "FileTypeList");
 				string[] arrayselectTypes = selectType.Split(new char[]{'|'});
 				foreach (string str in arrayselectTypes)
 				{
@@ -837,7 +837,7 @@ namespace DraveBex.iCloudProcess
 						string strWhiteFile = System.IO.Path.Combine(iCloudWhiteFileListPath, str);
 						if (System.IO.File.Exists(strWhiteFile))
 						{
-							string strSaveFolder = System.IO.Path.Combine(strComPositeListXMLPath, str);
+							string strSaveFolder = System.IO.Path.Combine(strFileTypeListFolder, str);
 							if (!Directory.Exists(strSaveFolder))
 							{
 								Directory.CreateDirectory(strSaveFolder);

@@ -15,9 +15,6 @@ namespace DraveBex.iCloudProcess
         [STAThread]
 		static void Main(string[] args)
 		{
-
-			int argsCount = args.Length;
-
 			try
 			{
 				// Logging is set up first so the constructors that run afterwards can trace.
