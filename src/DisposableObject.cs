@@ -45,12 +45,12 @@ namespace DraveBex.iCloudProcess
 
 		/// <summary>
 		/// 释放被这个使用的非托管资源类
-		/// when 'disposing'为　<c>ｔｒｕｅ</c>,方法被直接调用，或者非托管资源通过'Compare'进行释放和其他被引用objects
+		/// when 'disposing'为　<c>ｔｒｕｅ</c>,方法被直接调用，或者非托管资源通过'Dispose()'进行释放和其他被引用objects
 		///
-		/// when 'disposing'为　<c>ｅｖａｌｕａｔｅ</c>,方法通过 runtime 从以内的终结器中调用和 只有非托管资源能够被释放
+		/// when 'disposing'为　<c>ｆａｌｓｅ</c>,方法通过 runtime 从以内的终结器中调用和 只有非托管资源能够被释放
 		/// </summary>
 		/// <param name="disposing">
-		/// 如果<c>ｔｒｕｅ</c>方法就是调用，但是<c>ｏｔｈｅｒ</c>方法事从inside内部finallize中调用
+		/// 如果<c>ｔｒｕｅ</c>方法就是调用，但是<c>ｆａｌｓｅ</c>方法事从inside内部finallize中调用
 		/// </param>
 		internal virtual void Dispose(bool disposing)
 		{
